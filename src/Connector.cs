@@ -75,7 +75,7 @@ namespace QuEncProvider
 
 		/// <summary>
 		/// Maps an 8x8 matrix position to its index in a zigzag-ordered 64-byte array. Encode reads
-		/// it as [y, x] inside an x-outer loop, so each column goes to the file in turn.
+		/// it as [y, x] inside a y-outer loop, so the file gets the matrix row after row.
 		/// </summary>
 		private static byte[,] zickZackMatrix = new byte[,]
         {
@@ -175,9 +175,9 @@ namespace QuEncProvider
                     {
                         if (!dr.IsNull("intra_quantizer_matrix"))
                         {
-                            for (Int32 x = 0; x < 8; x++)
+                            for (Int32 y = 0; y < 8; y++)
                             {
-                                for (Int32 y = 0; y < 8; y++)
+                                for (Int32 x = 0; x < 8; x++)
                                 {
                                     // The row's matrix is read as zigzag-ordered, so it must hold
                                     // at least 64 bytes or this throws and Encode returns -1.
@@ -193,9 +193,9 @@ namespace QuEncProvider
                         }
                         if (!dr.IsNull("non_intra_quantizer_matrix"))
                         {
-                            for (Int32 x = 0; x < 8; x++)
+                            for (Int32 y = 0; y < 8; y++)
                             {
-                                for (Int32 y = 0; y < 8; y++)
+                                for (Int32 x = 0; x < 8; x++)
                                 {
                                     quMatrix.WriteByte(((Byte[])dr["non_intra_quantizer_matrix"])[zickZackMatrix[y, x]]);
                                 }
@@ -220,9 +220,9 @@ namespace QuEncProvider
                     pic_aspect_ratio = 1;
                     if ((Int16)dr["AspectRatio"] > 1)
                     {
-                        // Example: a 720x576 source with code 3 gives 720 * 0.6735 / 576 = 0.8419,
-                        // which is in no band and so stays 1:1.
-                        decimal pic_aspect_ratio2 = (Int16)dr["Width"] * Mpeg1RatioData[(Int16) dr["AspectRatio"]] / (Int16) dr["Height"];
+                        // Example: a 720x576 source with code 3 gives 576 * 0.7031 / 720 = 0.5625,
+                        // which is 16:9.
+                        decimal pic_aspect_ratio2 = (Int16)dr["Height"] * Mpeg1RatioData[(Int16) dr["AspectRatio"]] / (Int16) dr["Width"];
                         // The bands do not overlap, so at most one code is chosen; a value outside
                         // every band keeps the 1:1 code set above.
                         if (0.745M < pic_aspect_ratio2 && pic_aspect_ratio2 < 0.755M)
