@@ -45,7 +45,6 @@ namespace QuEncProvider
 		{
 			if (DialogResult == DialogResult.OK)
 			{
-				BindingContext[mi_Edit.Tables[0]].EndCurrentEdit();
 				mi_Edit.WriteXml(mi_File);
 				mi_Data = mi_Edit;
 			}
