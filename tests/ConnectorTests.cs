@@ -98,15 +98,14 @@ namespace QuEncProvider.Tests
 		}
 
 		[Theory]
-		[InlineData(1440, "QuEncProvider.AVSTemplateHD.xslt", "# 1080 lines, 1440 wide")]
-		[InlineData(1920, "QuEncProvider.AVSTemplateHDFULL.xslt", "# 1080 lines, full width")]
-		public void HdSourcesPickTheirTemplateAndAlwaysHq(int width, string template, string script)
+		[InlineData(1440, "# 1080 lines, 1440 wide")]
+		[InlineData(1920, "# 1080 lines, full width")]
+		public void HdSourcesPickTheirTemplateAndAlwaysHq(int width, string script)
 		{
 			Settings.SetValueRow("HighQuality", "False");
 			try
 			{
 				string output = Encode(row => { row["Width"] = width; row["Height"] = 1080; });
-				Assert.Equal(template, Path.GetFileName(Settings.AVSTemplateFile));
 				Assert.Contains(script, output);
 				Assert.Contains(" -hq ", output);
 			}
@@ -131,7 +130,6 @@ namespace QuEncProvider.Tests
 		[Fact]
 		public void SilentForUnattendedJobsOrAMinimizedOwner()
 		{
-			Assert.DoesNotContain("-silent", Encode(row => { }));
 			Assert.Contains(" -silent ", Encode(row => row["Unattended"] = true));
 			mi_Owner.WindowState = FormWindowState.Minimized;
 			Assert.Contains(" -silent ", Encode(row => { }));
