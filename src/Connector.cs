@@ -21,9 +21,18 @@ namespace QuEncProvider
 		/// </summary>
 		public void AbortAction()
 		{
-			if (mi_Process != null)
+			// Encode may clear and dispose the field as the encoder exits, so it is read once, and
+			// an encoder that has already exited is left alone.
+			Process process = mi_Process;
+			if (process != null)
 			{
-				mi_Process.Kill();
+				try
+				{
+					process.Kill();
+				}
+				catch (InvalidOperationException)
+				{
+				}
 			}
 		}
 
@@ -101,8 +110,9 @@ namespace QuEncProvider
 				dr = data.Tables[0].Rows[0];
 				StringBuilder options = new StringBuilder();
                 // The HD templates are set here, before WriteScript reads AVSTemplateFile, so the
-                // script below already uses them. Sources below 1080 lines keep the template
-                // stored in Settings.
+                // script below already uses them. The template stored in Settings is put back
+                // after it, so the next source below 1080 lines keeps it.
+                string template = Settings.AVSTemplateFile;
                 if ((Int16)dr["Height"] >= 1080)
                 {
                     if ((Int16)dr["Width"] == 1440)
@@ -114,7 +124,14 @@ namespace QuEncProvider
                         Settings.SetValueRow("AVSTemplateFile", @"~\QuEncProvider.AVSTemplateHDFULL.xslt");
                     }
                 }
-				options.AppendFormat("-i \"{0}\" ", new AviSynthWriter().WriteScript(data));
+				try
+				{
+					options.AppendFormat("-i \"{0}\" ", new AviSynthWriter().WriteScript(data));
+				}
+				finally
+				{
+					Settings.SetValueRow("AVSTemplateFile", template);
+				}
 				options.AppendFormat("-o \"{0}\" ", dr["ResultMPGFile"]);
 
 				// BitRate is in bits per second and the encoder takes kbit/s; the same value is
@@ -267,6 +284,7 @@ namespace QuEncProvider
                 // meanwhile so AbortAction can kill it from another thread.
                 mi_Process = Process.Start(Settings.QuEncExe, options.ToString());
 				mi_Process.WaitForExit();
+				mi_Process.Dispose();
 				mi_Process = null;
 				return 0;
 			}

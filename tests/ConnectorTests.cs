@@ -108,10 +108,10 @@ namespace QuEncProvider.Tests
 				string output = Encode(row => { row["Width"] = width; row["Height"] = 1080; });
 				Assert.Contains(script, output);
 				Assert.Contains(" -hq ", output);
+				Assert.DoesNotContain("# 1080 lines", Encode(row => { }));
 			}
 			finally
 			{
-				Settings.SetValueRow("AVSTemplateFile", @"~\QuEncProvider.AVSTemplate.xslt");
 				Settings.SetValueRow("HighQuality", "True");
 			}
 		}
